@@ -1,0 +1,9 @@
+using System;
+
+namespace DomainObjects
+{
+   public class SynchronizableAttribute : Attribute
+   {
+      public SynchronizableAttribute() { }
+   }
+}

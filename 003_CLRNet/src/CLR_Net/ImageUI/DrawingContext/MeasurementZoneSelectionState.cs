@@ -1,0 +1,10 @@
+namespace ImageUI
+{
+    public enum MeasurementZoneSelectionState
+    {
+        None,
+        OneOfOne,
+        OneOfTwo,
+        TwoOfTwo
+    }
+}

@@ -1,0 +1,10 @@
+namespace ImageUI
+{
+    public enum MovePointerLocation
+    {
+        Top,
+        Right,
+        Bottom,
+        Left,
+    }
+}

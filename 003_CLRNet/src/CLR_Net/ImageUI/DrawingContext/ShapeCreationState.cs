@@ -1,0 +1,13 @@
+namespace ImageUI
+{
+    public enum ShapeCreationState
+    {
+        Off,
+        Rectangle,
+        Ellipse,
+        Polygon,
+        MeasurementRepeat,
+        MeasurementDual,
+        ImageBox
+    }
+}

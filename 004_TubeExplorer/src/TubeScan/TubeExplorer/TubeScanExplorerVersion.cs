@@ -1,0 +1,7 @@
+//nq_StaticClassVars_Define
+internal struct TubeScanVersionStruct
+{
+	internal const string TubeScanVersion = "4.17.1.877";
+	internal const string TubeScanVersionExtension = "";
+}
+//nq_StaticClassVars_Define

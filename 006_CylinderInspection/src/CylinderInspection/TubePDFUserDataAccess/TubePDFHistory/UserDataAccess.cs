@@ -1,0 +1,7 @@
+namespace TubePDFHistory
+{
+    public enum PdfRollDefectVersion
+    {
+        rdvActive, rdvInactive, rdvCopy
+    }
+}

@@ -1,0 +1,8 @@
+namespace TubeWpfControls.RollMap
+{
+    public class nqLaneError
+    {
+        public double DefectPosition;
+        public int StorageIndex;
+    }
+}

@@ -1,0 +1,12 @@
+using System.Windows;
+
+namespace TubeWpfControls.RollMap
+{
+	public enum nqWPFTicksPlacement
+	{
+		Top,
+		Bottom,
+		Both,
+		None
+	}
+}
