@@ -53,7 +53,7 @@ namespace DomainObjects.Inspection
             binder = new WinFormsBinding(form.Controls);
             dataSet = new DataSet();
             dataSet.Tables.Add(binder.CreateDataTable<MeasurementData>(dynamicData, ref bindingPropertiesMeasurementZones));
-            dataSet.Tables.Add(binder.CreateDataTable<IReticleData>(dynamicData[0].Reticles, ref bindingPropertiesReticles, typeof(ReticleData)));
+            dataSet.Tables.Add(binder.CreateDataTable<IReticleData>(dynamicData.SelectMany(x => x.Reticles), ref bindingPropertiesReticles, typeof(ReticleData)));
 
             var dataRelation = new DataRelation("DataToReticles", TableMeasurement.Columns[0], TableReticle.Columns[0]);
             dataSet.Relations.Add(dataRelation);

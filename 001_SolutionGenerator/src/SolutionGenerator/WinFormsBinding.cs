@@ -140,13 +140,13 @@ namespace DomainObjects
          return dataTable;
       }
 
-      public void RemoveFromTable(DataTable dataTable, uint key)
+      public void RemoveFromTable(DataTable dataTable, int key)
       {
          var rows = new List<DataRow>();
          foreach (var item in dataTable.Rows)
          {
             var row = item as DataRow;
-            if ((uint)row[0] == key)
+            if ((int)row[0] == key)
             {
                rows.Add(row);
             }
@@ -165,7 +165,7 @@ namespace DomainObjects
 
          for (int row = 0; row < dataTable.Rows.Count; row++)
          {
-            var key = (uint)dataTable.Rows[row][0];
+            var key = (uint)(int)dataTable.Rows[row][0];
 
             if (key == currentKey + 1)
             {

@@ -25,6 +25,15 @@ namespace AuxiliaryFunctions
             array[index1] = array[index2];
             array[index2] = helper;
         }
+
+        public static long? TryParseInt64(this string text)
+        {
+            long value;
+
+            if (long.TryParse(text, out value))
+                return value;
+            return null;
+        }
     }
 
     public static class AuxMath
@@ -59,7 +68,7 @@ namespace AuxiliaryFunctions
             }
             Array.Sort(sortedArray);
             numberOfOutliers = (int)(outliersFraction * array.Length);
-            numberOfValues = (int)((1 - 2 * outliersFraction) * array.Length);
+            numberOfValues = array.Length - 2 * numberOfOutliers;
             for (int i = numberOfOutliers; i < numberOfOutliers + numberOfValues; i++)
                 sum += sortedArray[i];
             return sum / numberOfValues;

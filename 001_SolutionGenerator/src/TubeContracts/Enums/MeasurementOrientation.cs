@@ -1,0 +1,8 @@
+namespace TubeContracts.Enums
+{
+   public enum MeasurementOrientation
+   {
+      Horizontal = 0,
+      Vertical = 1
+   }
+}
