@@ -28,6 +28,7 @@ using Color = System.Drawing.Color;
 using Point = System.Drawing.Point;
 using Size = System.Drawing.Size;
 using FontStyle = System.Drawing.FontStyle;
+using Rectangle = System.Drawing.Rectangle;
 using TubeContracts.Configuration;
 
 namespace TubeScan

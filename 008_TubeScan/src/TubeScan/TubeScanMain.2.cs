@@ -36,82 +36,43 @@ namespace TubeScan
 {
   public partial class TubeScanMain :  Form, nqIHardwareInfo
   {
-    private static long threadMinMaxCheck;
-    private bool applyBlur3x3;
 
     #region dynamic rollmap interface
-    private bool IsDynamicRollMap
-    {
-      get => rewinderDynamicRollMapFactory != null;
-    }
 
-    private volatile nqWPFRollMapWindow dynamicRollMapWindow;
     #endregion
 
     #region things related to DefectWindow
 
-    private nqDefectQueueWindow defectQueueWindow;
 
     #endregion
     #region threads
-    private uEyeThreadClass mEyeThreadClassObject;
     #endregion //threads
 
     #region flow control
-    private bool clearDefectBuffers;
-    private bool generateMinMaxImages;
-    private bool generateInspectionZones;
-    private bool canDoCalculationMinMaxImagesOrInspectionZones;
-    private bool minMaxAndInspectionZonesBuffersReady;
     #endregion //flow control
 
     #region ProcessNextPage
-    private int indexOfCurrentRepeatInLiveView = 0;
-    private bool bCatchNextLiveAverageImage = false;
-    private int[,] mInspectionResults;
-    private bool ShowLiveAverageImage;
-    public int mEmergencySaveImages = 0;
-    private bool IsLedCodeWithinLinesRecentlyFound = false;
     #endregion
     #region System Forms Components
-    public PictureBox pictureBox_ReferenceImage;
-    private Panel panel_LaneButtons;
-    private Panel panel_LaneButtonsExtended;
-    private Panel panel_RepeatZone;
-    private Panel panel_RegistrationSampleZone;
-    private Panel panel_HistogramZone;
-    private nqShapeManager nqShapeManager1;
-    private System.Windows.Forms.Button button_Inspection;
-    private System.Windows.Forms.Timer timerDistanceMonitoring;
     #endregion
 
-    private nqFastNcc64x64 fastNcc64x64;
-    private bool compareMinMaxLiveToRef;
-    private bool compareMinMaxRefToLive;
-    private bool combinedAnalyze;
-    private nqFineInspection fineInspection;
-    private nqDistanceMonitoring distanceMonitoring;
 
     #region Windows WPF Components
 
-    private DefectWindowWPF defectWindowWPF;
     #endregion //WPF controls
 
     #region Debug Output
 
-    private nqUCDebug DebugOutput => dialogWindow_.UserControlDebug;
 
     #endregion
 
     #region live view
 
-    private bool mUpdateDefectImage;
 
     #endregion
 
     #region teach in sequence activation synchronization
 
-    private object takeNewReferenceImageSequenceLockObject = new object();
 
     #endregion
      #region threads for inspection algorithms

@@ -271,7 +271,7 @@ namespace TubeScan
 		{
 			if (this.dynamicRollMapWindow != null)
 			{
-				this.dynamicRollMapWindow.CloseAction = CloseAction.Close;
+				this.dynamicRollMapWindow.CloseAction = CloseAction.ReallyClose;
 				this.dynamicRollMapWindow.Close();
 				while (this.dynamicRollMapWindow != null)
 				{
@@ -360,7 +360,7 @@ namespace TubeScan
 		{
 			switch (this.dynamicRollMapWindow.CloseAction)
 			{
-				case CloseAction.Hide:
+				case CloseAction.OnlyHide:
 				{
 					e.Cancel = true;
 					this.dynamicRollMapWindow.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background, new System.Windows.Threading.DispatcherOperationCallback(arg =>
@@ -371,7 +371,7 @@ namespace TubeScan
 					}), null);
 					break;
 				}
-				case CloseAction.Collapse:
+				case CloseAction.DrawIconized:
 				{
 					e.Cancel = true;
 					this.dynamicRollMapWindow.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background, new System.Windows.Threading.DispatcherOperationCallback(arg =>
@@ -382,7 +382,7 @@ namespace TubeScan
 					}), null);
 					break;
 				}
-				case CloseAction.Close:
+				case CloseAction.ReallyClose:
 				{
 					this.dynamicRollMapWindow.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background, new System.Windows.Threading.DispatcherOperationCallback(arg =>
 					{

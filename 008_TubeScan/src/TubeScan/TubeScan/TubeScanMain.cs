@@ -23,23 +23,6 @@ namespace TubeScan
 	/// </summary>
 	public partial class TubeScanMain : Form, nqIHardwareInfo
 	{
-		public long LineLag
-		{
-			get { return (GD.Statistic == null) ? -1 : GD.Statistic.LineLag; }
-		}
-
-		private volatile nqWPFRollMapWindow dynamicRollMapWindow;
-		private nqSettingsWindow settingsWindow;
-		private StrobeWindowWPF strobeWindowWPF;
-		private nqDefectQueueWindow defectQueueWindow;
-		private nqSnapshotRecordingClass snapshotRecordingClassObject;
-		private Bitmap referenceBitmap;
-		private int[,] mInspectionResults;
-		public PictureBox pictureBox_ReferenceImage;
-		private nqShapeManager nqShapeManager1;
-		private PictureBox pictureBox_ReferenceImageOverlay;
-		private Timer timerDistanceMonitoring;
-
 		private void RefreshReferenceImageInTubeScanMain()
 		{
 			if (GD.Production.ReferenceImagePresent)
@@ -288,9 +271,6 @@ namespace TubeScan
 		//This object is for syncronize calling to the StrobeWindowWPF.
 		//To make thread save calling the members, the calling of the
 		//method "ShowWPFImage" must put in this lock.
-		private object wpfShowLockObject = new object();
-		private LiveAverageWindowWPF liveAverageWindowWPF;
-		private DefectWindowWPF defectWindowWPF;
 
 		[System.Runtime.TargetedPatchingOptOut("Performance critical to inline this type of method across NGen image boundaries")]
 		private object MethInvoke(Delegate method)

@@ -327,7 +327,7 @@ namespace TubeScan
                 if (dynamicRollMapWindow != null)
                 {
                     nqDefectsProvider.Instance.rmwNextMax
-                        (isInspectionRunning: true);
+                        (invalidateVisual: true);
                 }
 
                 indexOfCurrentRepeatInLiveView++;
@@ -377,7 +377,7 @@ namespace TubeScan
             }
             else if (GD.Production.RunFineInspection)
             {
-                newDefect = FineInspection(-1, 0, bitMap, aRegX, aRegY, aRegQuality, aBlobFilter, true, true);
+                newDefect = FineInspection(-1, 0, bitMap, aRegX, aRegY, aRegQuality, aBlobFilter, true, true, profileMM, profileDD);
             }
 
 
@@ -512,7 +512,7 @@ namespace TubeScan
         private void SystemProvider_GrabNewReferenceImageEvent() { GrabNewReferenceImage(); }
         private void SystemProvider_DiscardReferenceImageEvent() { DiscardReferenceImage(); }
         private void SystemProvider_DiscardReferenceImageSequenceEvent() { DiscardReferenceImageSequence(); }
-        private void SystemProvider_DeactivateInspectionEvent() { DeactivateInspection(); }
+        private void SystemProvider_DeactivateInspectionEvent() { DeactivateInspection(false); }
         private void SystemProvider_UpdateSettingsWindowEvent()
         {
             if (settingsWindow != null)
@@ -520,7 +520,7 @@ namespace TubeScan
                 settingsWindow.ReloadData();
             }
         }
-        private void SystemProvider_DeactivateInspectionAndDisableInspectionButtonEvent() { DeactivateInspection(aDoDisableInspectionButton: true); }
+        private void SystemProvider_DeactivateInspectionAndDisableInspectionButtonEvent() { DeactivateInspection(false, disableInspectionButton: true); }
         private void SystemProvider_ChangeRollMapAppearanceEvent()
         {
             if (dynamicRollMapWindow != null)
