@@ -326,7 +326,7 @@ namespace TubeScan
             if (GD.SystemSettings.TraversingCameraExpected) mEyeThreadClassObject.SendSpecialModes(GD.Settings.TraversingCamera_IsHardwareFullResolutionMode);
             GD.Vision.MasterCamera.I2C.SendPhysicalStripeHeight(GD.Settings.EncoderStripeHeightWithOffset_pulses);
 
-            if (mEyeThreadClassObject != null && mEyeThreadClassObject.DesiredStripeCameraState == uEyeThreadClass.State.FreeRun)
+            if (mEyeThreadClassObject != null && mEyeThreadClassObject.DesiredStripeCameraState == uEyeThreadClass.State.Running)
             {
                 // Leave GlobalTriggerDisable low - so cameras will also trigger if isFreerun becomes false
                 mEyeThreadClassObject.MasterCamera.I2C.ResetGlobalTriggerDisableIO();

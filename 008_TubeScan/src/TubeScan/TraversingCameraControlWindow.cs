@@ -1365,7 +1365,7 @@ namespace TubeScan
             }
 
             GD.SystemProvider.TraversingCamera.RaiseSendDistanceBetweenImagesEvent(
-              ResetTriggerOffsetControl.ResetSubPixelOffset);
+              ResetTriggerOffsetControl.tocDontChange);
             GD.SaveCylinderSettings();
           }
           else
@@ -1393,7 +1393,7 @@ namespace TubeScan
           }
 
           GD.SystemProvider.TraversingCamera.RaiseSendDistanceBetweenImagesEvent(
-            ResetTriggerOffsetControl.ResetSubPixelOffset);
+            ResetTriggerOffsetControl.tocDontChange);
         }
 
         GD.SystemProvider.TraversingCamera.RaiseCylinderSettingsChangedEvent();
@@ -1468,7 +1468,7 @@ namespace TubeScan
 
       this.label_LengthOffset_mm.Text = lengthOffset.ToString("0.000");
       GD.SystemProvider.TraversingCamera.RaiseSendDistanceBetweenImagesEvent(
-        ResetTriggerOffsetControl.ResetPositionAndSubPixelOffset);
+        ResetTriggerOffsetControl.tocResetToZero);
     }
 
     private void button_IncrementLengthOffset_mm_Click(object sender, EventArgs e)
@@ -1529,7 +1529,7 @@ namespace TubeScan
 
         this.label_LengthOffset_mm.Text = lengthOffset.ToString("0.000");
         GD.SystemProvider.TraversingCamera.RaiseSendDistanceBetweenImagesEvent(
-          ResetTriggerOffsetControl.ResetPositionAndSubPixelOffset);
+          ResetTriggerOffsetControl.tocResetToZero);
       }
     }
 

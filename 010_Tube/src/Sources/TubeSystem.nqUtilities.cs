@@ -1311,11 +1311,12 @@ namespace TubeSystem
             // Create path
             DateTime date = DateTime.UtcNow;
             string s_date = date.ToString("yyyyMMdd-HHmmss");
-            string path = System.IO.Path.Combine(nqDirectory.pathDebug, s_date);
+            string basePath = System.IO.Path.Combine(nqDirectory.pathDebug, s_date);
+            string path = basePath;
             int counter = 1;
             while (System.IO.Directory.Exists(path))
             {
-                path = String.Format("{0}{1}", path, counter);
+                path = String.Format("{0}{1}", basePath, counter);
                 ++counter;
             }
 

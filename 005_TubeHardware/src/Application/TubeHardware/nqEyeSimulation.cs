@@ -15,7 +15,10 @@ using IS_SUCCESS = TubeHardware.uEye.Defines.Status;
 namespace TubeHardware
 {
   using Native;
-  using uEye;
+  using SENSORINFO = uEye.SENSORINFO;
+  using CAMINFO = uEye.CAMINFO;
+  using UEYEIMAGEINFO = uEye.UEYEIMAGEINFO;
+  using IS_RECT = uEye.IS_RECT;
 
   public class nqEyeSimulation
   {
@@ -75,6 +78,10 @@ namespace TubeHardware
         mSafeFileHandle = mFileStream.SafeFileHandle;
         mIsOpen = true;
         deprecated_SkipLines(_skipped_lines);
+      }
+      else
+      {
+        nqLog.LogWarning("nqEyeSimulation: No input simulation stream file name pattern is given: simulated camera {0} delivers no images.", m_hCam);
       }
       myStopWatch.Restart();
       return (int)IS_SUCCESS.IS_SUCCESS;
@@ -213,7 +220,7 @@ namespace TubeHardware
     public int ExitImageQueue()
     {
       mCurrentImageID = 0;
-      if (!mSafeFileHandle.IsInvalid && mSafeFileHandle.DangerousGetHandle() != IntPtr.Zero)
+      if (mSafeFileHandle != null && !mSafeFileHandle.IsInvalid && mSafeFileHandle.DangerousGetHandle() != IntPtr.Zero)
       {
         long lDistanceToMove = 0;
         long lNewPos;
@@ -274,7 +281,7 @@ namespace TubeHardware
 
     public int WaitForNextImage(uint timeout, ref IntPtr ppcImg, ref int pid)
     {
-      if (mIsLiveVideo)
+      if (mIsLiveVideo && mSafeFileHandle != null)
       {
         Thread.Sleep(mInputSimulationDelayMS);
         mStripeBuffer.Lock();

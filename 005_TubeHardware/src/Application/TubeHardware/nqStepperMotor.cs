@@ -1,7 +1,6 @@
 using System;
 using System.Text;
 using System.Threading;
-using TubeHardware.uEye;
 using System.Windows.Forms;
 using TubeLog;
 using TubeResources;

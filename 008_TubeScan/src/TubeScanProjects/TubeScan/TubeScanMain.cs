@@ -640,7 +640,7 @@ namespace TubeScan
 					mEyeThreadClassObject.SendDistanceBetweenImages_FullEncoderPulses
                         ( Settings.TraversingCamera_DistanceBetweenImages_EncoderImpulses, 
                           Settings.TraversingCamera_IsHardwareFullResolutionMode, 
-                          ResetTriggerOffsetControl.AtChangeOfDistanceBetweenImages 
+                          ResetTriggerOffsetControl.tocSetToMaxValue 
                         );
 				}
 				TubeLog.nqLog.LogInfo("TubeScanMain.StartCameraThreadClassObject: Controller board initialized.");
@@ -791,7 +791,7 @@ namespace TubeScan
 			butLiveViewIsStartButton = false;
 			butLiveView.Image = Properties.Resources.button_Stop;
 			butLiveView.Refresh();
-			mEyeThreadClassObject.ChangeStripeCameraStateSync(uEyeThreadClass.State.LiveMode);
+			mEyeThreadClassObject.ChangeStripeCameraStateSync(uEyeThreadClass.State.Running);
 
 			if (tsProductionLicense.LicenseFeatureWebMonitoring)
 			{
@@ -841,7 +841,7 @@ namespace TubeScan
 			// Stop monitoring presence of stripe camera images
 			if (tsThreadWatchDog.IsStripeCameraThreadRunning)
 			{
-				mEyeThreadClassObject.ChangeStripeCameraStateSync(uEyeThreadClass.State.NotReady);
+				mEyeThreadClassObject.ChangeStripeCameraStateSync(uEyeThreadClass.State.Paused);
 			}
 
 			GD.Statistic.ResetAverageMachineSpeedStatistic();

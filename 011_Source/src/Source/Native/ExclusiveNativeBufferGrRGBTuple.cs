@@ -84,9 +84,9 @@ using System.Drawing.Imaging;
             {
                 int loc = y * lRect.Width;
                 int* lBmpScan0 = (int*)lBitDat.Scan0 + loc;
-                int* lRgray = (int*)this.R.MemoryPtr + loc;
-                int* lGgray = (int*)this.G.MemoryPtr + loc;
-                int* lBgray = (int*)this.B.MemoryPtr + loc;
+                int* lRgray = (int*)this.R.MemoryPtr + y * this.R.Width;
+                int* lGgray = (int*)this.G.MemoryPtr + y * this.G.Width;
+                int* lBgray = (int*)this.B.MemoryPtr + y * this.B.Width;
                 for (int x = 0; x < lRect.Width; x++)
                 {
                     *lBmpScan0 = unchecked((int)0xFF000000);
@@ -119,7 +119,7 @@ using System.Drawing.Imaging;
             {
                 int loc = y * lRect.Width;
                 int* lBmpScan0 = (int*)lBitDat.Scan0 + loc;
-                int* lgray = (int*)this.Gray.MemoryPtr + loc;
+                int* lgray = (int*)this.Gray.MemoryPtr + y * this.Gray.Width;
                 for (int x = 0; x < lRect.Width; x++)
                 {
                     *lBmpScan0 = unchecked((int)0xFF000000);

@@ -353,12 +353,19 @@ namespace TubeHardware
                 CheckUEyeReturnCode(this.TraversingCamera.SetHardwareGain(GD_Settings_TraversingCameraCameraMasterGainFactor, IgnoreParameter, IgnoreParameter, IgnoreParameter));
                 CheckUEyeReturnCode(this.TraversingCamera.SetCurrentColorConverter(ccMode));
 
-                this.TraversingCameraStepperMotor = new nqStepperMotor()
+                if (this.TraversingCamera.mEyeSim != null)
                 {
-                    CameraProvidingI2C = this.TraversingCamera,
-                    ResolutionInMM = GD_SystemSettings_TraversingCameraConfiguration_StepperMotor_TraverseResolution_mm,
-                    FullDistanceInSteps = GD_SystemSettings_TraversingCameraConfiguration_StepperMotor_MaxPositionX
-                };
+                    this.SetStepperMotorSimulation(false, GD_SystemSettings_TraversingCameraConfiguration_StepperMotor_TraverseResolution_mm, GD_SystemSettings_TraversingCameraConfiguration_StepperMotor_MaxPositionX);
+                }
+                else
+                {
+                    this.TraversingCameraStepperMotor = new nqStepperMotor()
+                    {
+                        CameraProvidingI2C = this.TraversingCamera,
+                        ResolutionInMM = GD_SystemSettings_TraversingCameraConfiguration_StepperMotor_TraverseResolution_mm,
+                        FullDistanceInSteps = GD_SystemSettings_TraversingCameraConfiguration_StepperMotor_MaxPositionX
+                    };
+                }
 
                 try
                 {
