@@ -78,6 +78,10 @@ namespace TubePDFHistory
         /// Acquire the number of good labels computed as LabelCounterTotal - DefectiveLabelCounterTotal
         /// </summary>
         public int GoodLabelCounterTotal { get { return LabelCounterTotal - DefectiveLabelCounterTotal; } }
+        /// <summary>
+        /// The number of lanes the history can hold
+        /// </summary>
+        internal int MaxNumberOfLanes { get { return labelCounterOfLane.Length; } }
 
         int lastDefectiveRepeat = -1;
 

@@ -214,7 +214,7 @@ namespace TubeScan
 												 totalCountWindow, 
 												 GD.Production.InactiveRollDefectHistory, 
 												 true,
-												 PdfRollDefectVersion.RUNTIME);
+												 PdfRollDefectVersion.rdvInactive);
 			}
 			GD.Production.RollCounter++;
 
@@ -443,7 +443,7 @@ namespace TubeScan
 		private void totalCountWindow_CreateAndShowPdfReportEventHandler()
 		{
 			PdfRollDefectHistory defectHistoryToCreateReportFrom = GD.Production.ActiveRollDefectHistory;
-			this.AskToCreateAndShowPdfReport(GD.Production.RollCounter, null, defectHistoryToCreateReportFrom, false, PdfRollDefectVersion.FINAL_SCAN);
+			this.AskToCreateAndShowPdfReport(GD.Production.RollCounter, null, defectHistoryToCreateReportFrom, false, PdfRollDefectVersion.rdvCopy);
 		}
 
 		private void AskToCreateAndShowPdfReport(int aRollCounter, Form aOwner, PdfRollDefectHistory rollDefectHistoryToCreateReportFrom, bool aIncrementRollNumberAfterCreatePdf, PdfRollDefectVersion aHistoryVersion)
@@ -459,7 +459,7 @@ namespace TubeScan
 				this.createReportWindow.Close();
 				this.createReportWindow = null;
 			}
-			else if (PdfRollDefectVersion.FINAL_SCAN == aHistoryVersion)
+			else if (PdfRollDefectVersion.rdvCopy == aHistoryVersion)
 			{
 				GD.Production.CopyRollDefectHistory.CopyFrom(rollDefectHistoryToCreateReportFrom);
 			}

@@ -184,11 +184,11 @@ namespace TubeScan
 					{
 						if (GD.Settings.Lanes[missing].enabled)
 						{
-							_rollDefectHistory.Set(rowIndex, missing, TubePDFHistory.PdfRollDefectHistory.RollDefectTypes.Valid);
+							_rollDefectHistory.Set(rowIndex, missing, TubePDFHistory.PdfRollDefectHistory.RollDefectTypes.NoDefect);
 						}
 						else
 						{
-							_rollDefectHistory.Set(rowIndex, missing, TubePDFHistory.PdfRollDefectHistory.RollDefectTypes.Missing);
+							_rollDefectHistory.Set(rowIndex, missing, TubePDFHistory.PdfRollDefectHistory.RollDefectTypes.LaneDisabled);
 						}
 					}
 				}

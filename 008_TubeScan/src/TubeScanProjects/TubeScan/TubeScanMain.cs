@@ -37,7 +37,6 @@ using TubeUtilities;
 using TubeWpfControls.RollMap;
 using WebMonitoring.Frontend;
 using ProjectId = AuxiliaryFunctions.CProg.nqProject.Settings.ProjectId;
-using xlsProps = TubePDFHistory.xlsProps;
 using TubeContracts = TubeContracts.TubeContracts;
 using TubeResources;
 using TubeControls;
