@@ -330,6 +330,9 @@ namespace TubeWpfControls {
 			foreach (var defect in Defects) {
 				defect.Clear();
 			}
+			foreach (var track in TrackEvents) {
+				track.Clear();
+			}
 			mPosition = 0.0;
 			Minimum = Maximum = 0.0;
 			ResetLastUsedIndicies();

@@ -60,31 +60,31 @@ namespace TubeWpfControls
         private bool isActivated = true;
 
         #region IHasSyncBackgroundWorker interface implementation
-        public RollMap.SyncBackgroundWorker backgroundWorker { get { return this.defectControl.backgroundWorker; } }
+        public RollMap.SyncBackgroundWorker backgroundWorker { get { return ((IHasSyncBackgroundWorker)this.defectControl).backgroundWorker; } }
 
         public void StopWorker()
         {
-            this.defectControl.StopWorker();
+            ((IHasSyncBackgroundWorker)this.defectControl).StopWorker();
         }
 
 
         public void StartWorker()
         {
-            this.defectControl.StartWorker();
+            ((IHasSyncBackgroundWorker)this.defectControl).StartWorker();
         }
         public void PauseWorker()
         {
-            this.defectControl.PauseWorker();
+            ((IHasSyncBackgroundWorker)this.defectControl).PauseWorker();
         }
 
         public void ResumeWorker()
         {
-            this.defectControl.ResumeWorker();
+            ((IHasSyncBackgroundWorker)this.defectControl).ResumeWorker();
         }
 
         protected override void OnClosing(System.ComponentModel.CancelEventArgs e)
         {
-            if (this.backgroundWorker.Completed == false)
+            if (this.CloseAction == CloseAction.ReallyClose && this.backgroundWorker.Completed == false)
             {
                 this.backgroundWorker.CancelAsync();
                 e.Cancel = true;
@@ -399,7 +399,7 @@ namespace TubeWpfControls
 
         private void cbxRollDirection_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            this.defectControl.RollDirection = (RollDirection)(cbxRollDirection.SelectedIndex);
+            this.RollDirection = (RollDirection)(cbxRollDirection.SelectedIndex);
         }
 
         private void defectControl_DefectFocused(int lane, double defectPosition)
@@ -473,7 +473,7 @@ namespace TubeWpfControls
                 newRollDirection = RollMap.RollDirection.RightLeft;
             else if (newRollDirection == RollMap.RollDirection.RightLeft)
                 newRollDirection = RollMap.RollDirection.LeftRight;
-            defectControl.RollDirection = newRollDirection;
+            this.RollDirection = newRollDirection;
         }
 
         private void btnOk_Click(object sender, RoutedEventArgs e)

@@ -166,7 +166,7 @@ namespace TubeWpfControls.RollMap
         public nqRollMapMarker this[int index]
         {
             get { return Markers[index]; }
-            set { Markers[index] = value; }
+            set { Markers[index].PropertyChanged -= item_PropertyChanged; Markers[index] = value; value.PropertyChanged += item_PropertyChanged; _firePropertyChanged(); }
         }
         #endregion
     }

@@ -35,6 +35,7 @@ namespace TubeWpfControls.RollMap
             }
             ConfigurationProvider.PropertyChanged += new Action(ConfigurationProvider_PropertyChanged);
             ConfigurationProvider.FontChanged += new Action(ConfigurationProvider_FontChanged);
+            _setupFont();
         }
 
         void ConfigurationProvider_FontChanged()

@@ -907,7 +907,7 @@ namespace TubeWpfControls.RollMap
             if (this.Resources.Contains(SystemParameters.HorizontalScrollBarButtonWidthKey))
                 actualScrollBarButtonsWidth = double.Parse(this.Resources[SystemParameters.HorizontalScrollBarButtonWidthKey].ToString());
             else
-                actualScrollBarButtonsWidth = this.hScroller.Track.Thumb.Width;
+                actualScrollBarButtonsWidth = SystemParameters.HorizontalScrollBarButtonWidth;
 
             this.mMarkers = new nqRollMapMarkerCollection();
             this.mMarkers.PropertyChanged += new System.Action(mMarkers_PropertyChanged);
