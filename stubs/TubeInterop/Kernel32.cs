@@ -74,7 +74,8 @@ namespace TubeInterop
             FileMode mode = dwCreationDisposition == ECreationDisposition.CreateAlways ? FileMode.Create : FileMode.Open;
             try
             {
-                FileStream stream = new FileStream(lpFileName, mode, access, (FileShare)dwShareMode);
+                // Callers close by disposing the handle, which under Mono leaves the stream's share lock behind: share freely.
+                FileStream stream = new FileStream(lpFileName, mode, access, FileShare.ReadWrite);
                 Register(stream);
                 return stream.SafeFileHandle;
             }

@@ -76,9 +76,10 @@ namespace TubeExplorer
 			EntryType[] result = new EntryType[TotalNumberOfEntries];
 
 			int i = 0;
+			defectFileR.Rewind();
 			while (defectFileR.ReadHeadersAndNext())
 			{
-				result[i++] = (defectFileR.CurrentEntry.Type == nqDefectFileEntryType.Reference) ? EntryType.Reference : EntryType.Defect;
+				result[i++] = (defectFileR.CurrentEntry.Type == nqDefectFileEntryType.dfeReference) ? EntryType.Reference : EntryType.Defect;
 			}
 
 			return result;
@@ -89,9 +90,10 @@ namespace TubeExplorer
 			ulong[] result = new ulong[NumberOfReferenceEntries];
 
 			int i = 0;
+			defectFileR.Rewind();
 			while (defectFileR.ReadHeadersAndNext())
 			{
-				if (defectFileR.CurrentEntry.Type == nqDefectFileEntryType.Reference)
+				if (defectFileR.CurrentEntry.Type == nqDefectFileEntryType.dfeReference)
 				{
 					result[i]  = this.CurrentEntry.EntryNumber;
 				    i++;
@@ -106,9 +108,10 @@ namespace TubeExplorer
 			ulong[] result = new ulong[NumberOfDefectEntries];
 
 			int i = 0;
+			defectFileR.Rewind();
 			while (defectFileR.ReadHeadersAndNext())
 			{
-				if (defectFileR.CurrentEntry.Type == nqDefectFileEntryType.Defect)
+				if (defectFileR.CurrentEntry.Type == nqDefectFileEntryType.dfeDefect)
 				{
 					result[i] = this.CurrentEntry.EntryNumber;
 					i++;
@@ -191,7 +194,7 @@ namespace TubeExplorer
 			public ulong     CustomRepeatAttributes   { get { return rollMapExplorer.defectFileR.CurrentEntry.CustomRepeatAttributes; } }
 			public ulong     EntrySize                { get { return rollMapExplorer.defectFileR.CurrentEntry.CurrentEntrySize; } }
 			public bool      IsReference              { get { return rollMapExplorer.defectFileR.CurrentEntry.IsReference; } }
-			public EntryType Type                     { get { return rollMapExplorer.defectFileR.CurrentEntry.Type == nqDefectFileEntryType.Defect ? EntryType.Defect : EntryType.Reference; } }
+			public EntryType Type                     { get { return rollMapExplorer.defectFileR.CurrentEntry.Type == nqDefectFileEntryType.dfeDefect ? EntryType.Defect : EntryType.Reference; } }
 			public uint      SizeOfStoredBlobsOrReferenceData { get { return rollMapExplorer.defectFileR.CurrentEntry.SizeOfStoredBlobsOrReferenceData; } }
 			public uint      TotalNumberOfBlobs       { get { return rollMapExplorer.defectFileR.CurrentEntry.TotalNumberOfBlobs; } }
 			public uint      NumberOfStoredBlobs      { get { return rollMapExplorer.defectFileR.CurrentEntry.NumberOfStoredBlobs; } }

@@ -332,7 +332,7 @@ namespace TubeRecorder.DefectFile
 
             if (indexFile.CurrentEntry.IsReference)
             {
-                if (CurrentEntry.FileReadAllAsReferenceEntry(hFileR, indexFile.CurrentEntry.DefectFilmPosition, suppressLastUsedReferenceCheck: suppressLastUsedReferenceCheck) > 0)
+                if (CurrentEntry.FileReadAllAsReferenceEntry(hFileR, indexFile.CurrentEntry.DefectFilmPosition, suppressLastUsedReferenceCheck: suppressLastUsedReferenceCheck || !CurrentEntry.IsReference) > 0)
                     defectFileEntries.CheckEntryConsistency(indexFile.CurrentEntry, CurrentEntry, aReadIndex, indexFile.CurrentEntry.DefectFilmPosition);
             }
             else
@@ -584,11 +584,11 @@ namespace TubeRecorder.DefectFile
                 maxSizeOfStoredBlobsData = maxSizeOfStoredReferenceData = referenceEntryMaxColumnsInUse = referenceEntryMaxRowsInUse = 0;
                 using (nqDefectFile.EntryData currentEntry = new nqDefectFile.EntryData(defectFileEntryInfoSize, defectFileLaneInfoSize))
                 {
-                    uint positionForRead = aHeaderSizeRead;
+                    ulong positionForRead = aHeaderSizeRead;
                     MoveToFirst();
                     for (ulong idx = 0; idx < totalNumberOfEntries; idx++)
                     {
-                        uint readSize = positionForRead;
+                        ulong readSize = positionForRead;
                         readSize += currentEntry.FileReadHeaders(hFile);
                         readSize += currentEntry.FileSkipBlobsDataStream(hFile);
                         MoveNext();
@@ -1171,6 +1171,74 @@ namespace TubeRecorder.DefectFile
                 if (SizeOfStoredBlobsOrReferenceData != blobsReadSize)
                     throw new Exception("CheckBlobSize: calculated size of defect blobs data is not equal to provided size of defect blobs data!");
                 return (uint)blobsReadSize;
+            }
+            #endregion
+
+            #region Images
+            public const int MaskColor = 0x00FF0000;
+
+            // Reference pixels (BGRA) of the last read reference into aBuffer; sets its used size
+            public unsafe void AsReferenceImageToBuffer(Native.ExclusiveNativeBuffer aBuffer)
+            {
+                aBuffer.ColumnsInUse = (int)Math.Min(referenceColumnsInUse, (uint)aBuffer.Width);
+                aBuffer.RowsInUse = (int)Math.Min(referenceRowsInUse, (uint)aBuffer.Height);
+                aBuffer.Lock();
+                for (int row = 0; row < aBuffer.RowsInUse; row++)
+                    Buffer.MemoryCopy((byte*)ReferenceDataPtr + (long)row * referenceColumnsInUse * 4, (byte*)aBuffer.MemoryPtr + (long)row * aBuffer.Stride, aBuffer.Stride, aBuffer.ColumnsInUse * 4);
+                aBuffer.Unlock();
+            }
+
+            // Reference with the defect pixels of all stored blobs in MaskColor
+            public void AsReferenceWithMaskImageToBuffer(Native.ExclusiveNativeBuffer aBuffer)
+            {
+                AsReferenceImageToBuffer(aBuffer);
+                DrawBlobs(aBuffer, false, MaskColor);
+            }
+
+            // Reference with the stored live pixels of the blobs (blobs without live pixels in MaskColor)
+            public void AsDefectImageToBuffer(Native.ExclusiveNativeBuffer aBuffer)
+            {
+                AsReferenceImageToBuffer(aBuffer);
+                DrawBlobs(aBuffer, true, MaskColor);
+            }
+
+            // Defect pixels opaque white on transparent black, in the size of the reference
+            public void AsDefectMaskToBgraBuffer(Native.ExclusiveNativeBuffer aBuffer)
+            {
+                aBuffer.Clear();
+                aBuffer.ColumnsInUse = (int)Math.Min(referenceColumnsInUse, (uint)aBuffer.Width);
+                aBuffer.RowsInUse = (int)Math.Min(referenceRowsInUse, (uint)aBuffer.Height);
+                DrawBlobs(aBuffer, false, unchecked((int)0xFFFFFFFF));
+            }
+
+            private unsafe void DrawBlobs(Native.ExclusiveNativeBuffer aBuffer, bool aLivePixels, int aColor)
+            {
+                nqDefectFile.EntryData.Blob blob = new nqDefectFile.EntryData.Blob(this);
+                IntPtr mp = BlobsDataPtr;
+                for (uint i = 0; i < numberOfStoredBlobs; i++, mp += blob.HeaderSize + blob.VisualDataLength)
+                {
+                    blob.ReadBlobHeader(mp);
+                    if (aLivePixels && blob.NumberOfLivePixels > 0)
+                    {
+                        aBuffer.ReconstructBgrDefectStream(blob.VisualDataStream, blob.Left, blob.Top, blob.Width, blob.Height, blob.NumberOfRleBlocks, regX, regY);
+                        continue;
+                    }
+                    UInt16* rle = (UInt16*)blob.VisualDataStream;
+                    long position = 0;
+                    aBuffer.Lock();
+                    int* pixels = (int*)aBuffer.MemoryPtr;
+                    for (int b = 0; b < blob.NumberOfRleBlocks; b++)
+                    {
+                        position += rle[2 * b];
+                        for (int n = rle[2 * b + 1]; n > 0; n--, position++)
+                        {
+                            long x = blob.Left + position % blob.Width, y = blob.Top + position / blob.Width;
+                            if (x < aBuffer.Width && y < aBuffer.Height)
+                                pixels[y * aBuffer.Width + x] = aColor;
+                        }
+                    }
+                    aBuffer.Unlock();
+                }
             }
             #endregion
 
