@@ -27,12 +27,10 @@ namespace TubeScan
         private bool isSynLedCodeFound;
         private int syncLedsState;
         private bool syncLedsStateError;
-        public bool LocateLedsInCalibrationMode;
         public bool TakeSyncLedsOffImage;
         public bool TakeSyncLedsOnImage;
         private AsyncOperation asyncOp = AsyncOperationManager.CreateOperation(null);
         private int[] acquiredLines = new int[4];
-        public bool LocateLedsLive = true;
 
         private uEyeScanThreadClass()
         {
@@ -547,11 +545,12 @@ namespace TubeScan
 
                 if (aMaxStripeCorrectionLines > 0) { nqLog.LogWarning("Lock area at AccumulatedLines {0} for missing trigger for {1} lines.", GD.Statistic.AccumulatedLines, aMaxStripeCorrectionLines); }
                 BlockingCollection<nqTask> tasks = nqTask.ConcurrentTasks;
-                nqTask cameraStripeTask = new nqTask(nqTaskType.CameraStripe);
-                cameraStripeTask.AcquiredLines = new int[2] { acquiredLines[0], acquiredLines[1] };
-                cameraStripeTask.AccumulatedLines = new long[2] { GD.Statistic.AccumulatedLines[0], GD.Statistic.AccumulatedLines[1] };
+                nqTask cameraStripeTask = new nqTask(nqTaskType.New);
+                int c1 = Math.Min(1, NumberOfStripeCamerasExpected - 1); // the second camera, the first when there is only one
+                cameraStripeTask.AcquiredLines = new int[2] { acquiredLines[0], acquiredLines[c1] };
+                cameraStripeTask.AccumulatedLines = new long[2] { GD.Statistic.AccumulatedLines[0], GD.Statistic.AccumulatedLines[c1] };
                 cameraStripeTask.MaxCorrectionLines = aMaxStripeCorrectionLines;
-                cameraStripeTask.MasterCorrectionLines = new int[2] { aMissedTriggers[0] * GD.Settings.CameraStripeHeight_lines, aMissedTriggers[1] * GD.Settings.CameraStripeHeight_lines };
+                cameraStripeTask.MasterCorrectionLines = new int[2] { aMissedTriggers[0] * GD.Settings.CameraStripeHeight_lines, aMissedTriggers[c1] * GD.Settings.CameraStripeHeight_lines };
                 cameraStripeTask.EmergencyError = aEmergencyError;
                 tasks.Add(cameraStripeTask);
                 
@@ -566,8 +565,6 @@ namespace TubeScan
 
             for (int i = 0; i < NumberOfStripeCamerasExpected; i++) { aTopLines[i] = (int)stripedBitmapRingBufferSnapshot.ApplyOffset((long)aTopLines[i], (long)GD.Settings.CameraStripeHeight_lines); }
         }
-
-        public bool UVLightOn { get; set; }
 
         private void ProcessSingleStripeOnEagleView(IntPtr[] lastStripes, int[] topLines)
         {

@@ -170,7 +170,7 @@ namespace TubeScan
 		{
 			isInShowShowSpeedStrobeRequired = true;
 			DeactivateInspection(false, false);
-			nqMessageBox.Show("Licensing of Speed Strobe option is required!", nqMessageBox.nqMessageBoxButtons.btOK);
+			nqMessageBox.Show("Licensing of Speed Strobe option is required!", nqMessageBox.nqMessageBoxButtons.OK);
 			isInShowShowSpeedStrobeRequired = false;
 		}
 
@@ -900,7 +900,7 @@ namespace TubeScan
                     }
                     else
                     {
-                        nqMessageBox.Show(TubeResources.UserMessages.INCORRECT_CODE_ACCESS_DENIED, nqMessageBox.nqMessageBoxButtons.btOK);
+                        nqMessageBox.Show(TubeResources.UserMessages.INCORRECT_CODE_ACCESS_DENIED, nqMessageBox.nqMessageBoxButtons.OK);
                     }
                 }
             }

@@ -87,7 +87,7 @@ namespace TubeScan
 
                 try
                 {
-                    nqBlobFilter _blobFilter = null;
+                    nqBlobFilter _blobFilter = CreateDefaultBlobFilter(); // nothing queues FilterAttach: the filter is attached at the start
 
                     bool shownFirstProcessedNewDataStatus = false;
 
@@ -106,6 +106,9 @@ namespace TubeScan
 
                                 if (finishDataProcessing)
                                     break;
+
+                                if (GD.Production.PauseNormalDataProcessing)
+                                    break; // the outer loop acknowledges the pause
 
                                 if (Entire == null)
                                     continue;
