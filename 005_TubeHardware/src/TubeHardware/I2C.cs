@@ -56,6 +56,13 @@ namespace TubeHardware
 
         public int ResetSlowDownIO(bool aRefresh) { return ChangeOutput(Outputs.SlowDown, false, aRefresh); }
 
+        /// <summary> outputs the signal queues of the production switch (defect, final stop, slow down) </summary>
+        public int SetDefectIO(bool aRefresh) { return ChangeOutput(Outputs.Defect, true, aRefresh); }
+
+        public int SetFinalStopIO(bool aRefresh) { return ChangeOutput(Outputs.FinalStop, true, aRefresh); }
+
+        public int SetSlowDownIO(bool aRefresh) { return ChangeOutput(Outputs.SlowDown, true, aRefresh); }
+
         /// <summary>
         /// Sends the current state of all IO outputs to the controller board.
         /// </summary>

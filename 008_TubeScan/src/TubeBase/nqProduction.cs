@@ -45,6 +45,11 @@ namespace TubeBase
         private const int MaxNoOfLanesForSIMDAlgorithms = 32, MaxImagesPerLane = 4;
         private const uint MaxNumberOfDefectStorageEntries = 100000;
 
+        /// <summary> defect, final-stop and slow-down signals; the camera thread switches their outputs on the master camera </summary>
+        public readonly nqSignalQueue qDefects = new nqSignalQueue(on => { if (on) GD.Vision.MasterCamera.I2C.SetDefectIO(false); else GD.Vision.MasterCamera.I2C.ResetDefectIO(false); });
+        public readonly nqSignalQueue qFinalStop = new nqSignalQueue(on => { if (on) GD.Vision.MasterCamera.I2C.SetFinalStopIO(false); else GD.Vision.MasterCamera.I2C.ResetFinalStopIO(false); });
+        public readonly nqSignalQueue qSlowDown = new nqSignalQueue(on => { if (on) GD.Vision.MasterCamera.I2C.SetSlowDownIO(false); else GD.Vision.MasterCamera.I2C.ResetSlowDownIO(false); });
+
         #region Events
         public event Action<string> CurrentlyLoadedJobNameChangedEvent;
         public event Action ReplaceLiveViewByReferenceImageChanged;

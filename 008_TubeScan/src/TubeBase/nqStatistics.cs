@@ -84,11 +84,15 @@ namespace TubeBase
         public long LineLag { get { return AccumulatedLines0 - ProcessedLines; } }
         private bool dataOverrun;
 
-        /// <summary> stripes of all cameras arrived: count their lines, measure the speed, check the lag of the processing </summary>
+        /// <summary> stripes of all cameras arrived: count their lines (a missed trigger is a stripe more) into aAcquiredLines, measure the speed, check the lag of the processing </summary>
         public void NewStripeArrived(int[] aMissedTriggers, ulong aHardwareTimestamp, int[] aAcquiredLines, int aNumberOfCameras)
         {
             if (AccumulatedLines.Length < aNumberOfCameras) AccumulatedLines = AccumulatedLines.Concat(new long[aNumberOfCameras - AccumulatedLines.Length]).ToArray();
-            for (int i = 0; i < aNumberOfCameras; i++) AccumulatedLines[i] += aAcquiredLines[i];
+            for (int i = 0; i < aNumberOfCameras; i++)
+            {
+                aAcquiredLines[i] = GD.Settings.CameraStripeHeight_lines * (1 + aMissedTriggers[i]);
+                AccumulatedLines[i] += aAcquiredLines[i];
+            }
             RegisterSpeedSample(aHardwareTimestamp, AccumulatedLines0);
             CheckDataOverrun();
         }

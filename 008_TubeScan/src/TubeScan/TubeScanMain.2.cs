@@ -28,7 +28,6 @@ using System.Windows.Media;
 using System.Windows;
 using System.Diagnostics;
 
-using SlowDownSource = TubeBase.Constants.DefectSignals;
 
 #pragma warning disable 666
 

@@ -7,11 +7,6 @@ using System.Windows.Interop;
 using AuxiliaryFunctions;
 
 using TubeBase;
-using TubeBase.Lighting;
-using TubeBase.Observers.Interfaces;
-using TubeBase.Traversing;
-using TubeBase.Traversing.CaptureArea.VirtualStrobe;
-using TubeBase.Traversing.SystemState;
 
 using TubeRecorder.DefectFile;
 
@@ -19,15 +14,14 @@ using TubeControls;
 
 using TubeForms;
 
-using TubeHardware.Interfaces;
 
 using TubeRecorder;
 
+using TubePDF;
 using TubePDFHistory;
 
 using TubeResources;
 
-using TubeSpeed.Observers.Interface;
 
 using TubeTraverse;
 
@@ -190,7 +184,7 @@ namespace TubeScan
 
 			GD.Production.PauseNormalDataProcessing = true;
 			nqTask.ConcurrentTasks.Add(new nqTask(nqTaskType.CORRECT_CAPTURE_AREA_EXPANSION_START));
-			while (!GD.Production.NormalDataProcessingPaused) Application.DoEvents();
+			while (!GD.Production.NormalDataProcessingPaused && TubeSystem.nqDataProcessingThreadFactory.Instance.RunningThreadsCount > 0) Application.DoEvents();
 			GD.TCProduction.RevertRepeatCounterRelativeOfSequenceStart(GD.Production.RepeatCounterTotal);
 
 			for (int i = 0; i < GD.Settings.NumberOfLanes; i++)

@@ -188,7 +188,7 @@ namespace TubeBase
         }
 
         /// <summary> mean of a channel over a cell; columns outside the image are clamped to it </summary>
-        public static unsafe int CellMean(ExclusiveNativeBuffer aImage, int aLeft, int aTop, int aGridX, int aGridY, int aChannel)
+        private static unsafe int CellMean(ExclusiveNativeBuffer aImage, int aLeft, int aTop, int aGridX, int aGridY, int aChannel)
         {
             int sum = 0, last = aImage.Width - 1;
             for (int y = aTop; y < aTop + aGridY; y++)

@@ -180,11 +180,14 @@ namespace Tests
         public void LinesAndSpeedFromArrivingStripes()
         {
             GD.Settings.CameraResolution_mm = 0.1;
-            GD.Statistic.NewStripeArrived(new[] { 0, 0 }, 0UL, new[] { 64, 64 }, 2);
-            GD.Statistic.NewStripeArrived(new[] { 0, 0 }, 10000000UL, new[] { 1000, 1000 }, 2); // 1000 lines in one second
-            Assert.Equal(1064, GD.Statistic.AccumulatedLines0);
-            Assert.Equal(0.1, GD.Statistic.AverageMachineSpeed_m_per_sec, 9);
-            GD.Statistic.RepeatProcessed(1000, 0);
+            GD.Settings.CameraStripeHeight_lines = 64;
+            var acquired = new int[2];
+            GD.Statistic.NewStripeArrived(new[] { 0, 0 }, 0UL, acquired, 2);
+            GD.Statistic.NewStripeArrived(new[] { 14, 14 }, 10000000UL, acquired, 2); // 15 stripes (14 missed triggers): 960 lines in one second
+            Assert.Equal(new[] { 960, 960 }, acquired);
+            Assert.Equal(1024, GD.Statistic.AccumulatedLines0);
+            Assert.Equal(0.096, GD.Statistic.AverageMachineSpeed_m_per_sec, 9);
+            GD.Statistic.RepeatProcessed(960, 0);
             Assert.Equal(64, GD.Statistic.LineLag);
         }
 

@@ -18,7 +18,7 @@ using Xunit;
 namespace Tests
 {
     [Collection("GD")]
-    public class ProcessingTests
+    public class ProcessingTests : IDisposable
     {
         const int W = TestImages.W, H = TestImages.H;
         readonly string dir = Path.Combine(Path.GetTempPath(), "ts11_processing_" + Guid.NewGuid().ToString("N"));
@@ -34,6 +34,11 @@ namespace Tests
             GD.Settings.Lanes[0] = new LANEstruc { left_pos = 0, width = 128, enabled = true };
             GD.Settings.Lanes[1] = new LANEstruc { left_pos = 128, width = 128, enabled = true };
             GD.Settings.UserControlWindowScaleWidth = GD.Settings.UserControlWindowScaleHeight = 1f;
+        }
+
+        public void Dispose()
+        {
+            try { Directory.Delete(dir, true); } catch (IOException) { }
         }
 
         /// <summary> generates min/max and zones from the reference, inspects a live repeat shifted by (2, 3) </summary>

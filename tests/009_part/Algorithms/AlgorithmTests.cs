@@ -171,6 +171,8 @@ namespace Tests
             Assert.Equal(4, BitConverter.ToInt32(data, 0));
             Assert.Equal(new[] { "20;3;True" }, File.ReadAllLines(Path.ChangeExtension(string.Format(pattern, "index"), ".txt")));
             Marshal.FreeHGlobal(stripe[0]);
+            File.Delete(string.Format(pattern, 0));
+            File.Delete(Path.ChangeExtension(string.Format(pattern, "index"), ".txt"));
         }
     }
 }

@@ -1,7 +1,6 @@
 using TubeControls;
 using TubeSystem;
 using TubeWpfControls;
-using TubeUtilities.TubeDiagnostics;
 using TubeBase;
 using TBase = TubeBase;
 using System;
@@ -17,7 +16,6 @@ using System.Windows.Media;
 using AuxiliaryFunctions;
 using Native;
 using TubeSpeedAlgorithms;
-using ImageUI.Extensions.Drawing;
 
 namespace TubeScan
 {

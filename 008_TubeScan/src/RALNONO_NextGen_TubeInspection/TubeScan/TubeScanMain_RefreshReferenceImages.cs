@@ -1,7 +1,6 @@
 using TubeControls;
 using TubeSystem;
 using TubeWpfControls;
-using TubeUtilities.TubeDiagnostics;
 using TubeBase;
 using TBase = TubeBase;
 using System;

@@ -1,7 +1,4 @@
 using AuxiliaryFunctions;
-using ImageUI.Extensions.Drawing;
-using ImageUI.Extensions.Utilities;
-using Ghostscript.NET;
 using System;
 using System.Drawing.Text;
 using System.Drawing.Imaging;
@@ -9,13 +6,10 @@ using System.Windows.Forms;
 using TubeControls;
 using TubeScan.Properties;
 using System.Threading;
-using TubeUtilities.TubeDiagnostics;
 using TubeWpfControls;
 using TubeHardware;
-using TubeForms.DefectWatchdog;
 using TubeBase;
 using TBase = TubeBase;
-using TubeBase.GeneralDefectHistory;
 using TubeAlgorithms;
 using Native;
 using TubeSystem;
@@ -23,7 +17,6 @@ using System.Windows.Media.Media3D;
 using TubeTraverse;
 using TubeSpeedAlgorithms;
 using TubeLog;
-using PdfProcessor;
 
 // 20170209, GenerateMinMaxImagesAndInspectionZones
 namespace TubeScan

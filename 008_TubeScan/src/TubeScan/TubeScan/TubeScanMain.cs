@@ -5,14 +5,11 @@ using System.Drawing;
 using System.Windows.Forms;
 using DomainObjects;
 using TubeBase;
-using DomainObjects.ProductionDocument;
 using ImageUI;
 using TubeControls;
 using TubeForms;
 using TubeHardware;
 using DomainObjects.Inspection;
-using NlogLoggingAdapter;
-using Rollmapdata;
 using System.Reflection;
 using TubeWpfControls;
 

@@ -11,36 +11,20 @@ using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Threading;
 using AuxiliaryFunctions;
-using AuxiliaryFunctions.CProg;
 using AuxiliaryFunctions.Convert;
-using AuxiliaryFunctions.Database;
-using AuxiliaryFunctions.Images;
-using AuxiliaryFunctions.Paths;
-using AuxiliaryFunctions.Reflection;
-using AuxiliaryFunctions.Win32;
 using DomainObjects;
-using Ghostscript.NET.Rasterizer;
 using ImageUI;
-using ImageUI.Extensions;
 using TubeBase;
-using TubeBase.Messages;
-using TubeContracts.Media.Encoding;
 using TubeHardware;
 using TubePDF;
 using TubePDFHistory;
 using TubeRecorder.DefectFile;
-using TubeScan.Menu;
-using TubeSpeedAdvancedAlgorithms;
 using TubeSpeedBaseAlgorithms;
 using TubeSystem;
 using TubeUtilities;
 using TubeWpfControls.RollMap;
-using WebMonitoring.Frontend;
-using ProjectId = AuxiliaryFunctions.CProg.nqProject.Settings.ProjectId;
-using TubeContracts = TubeContracts.TubeContracts;
 using TubeResources;
 using TubeControls;
-using TubeScan.WebMonitoring;
 using TubeWpfControls;
 
 namespace TubeScan
@@ -50,6 +34,15 @@ namespace TubeScan
 	/// </summary>
 	public partial class TubeScanMain : Form, nqIHardwareInfo
 	{
+		#region shortcuts to the global data
+		private static nqSettings Settings { get { return GD.Settings; } }
+		private static nqProduction Production { get { return GD.Production; } }
+		private static nqSystemSettings SystemSettings { get { return GD.SystemSettings; } }
+		private static nqStartParams StartParams { get { return GD.StartParams; } }
+		private static tsTCProductionData TCProduction { get { return GD.TCProduction; } }
+		private static tsMemory Memory { get { return GD.Memory; } }
+		#endregion
+
 		#region Production threads call the following functions
 		/// <summary>
 		/// Sets the number of skip stripes.

@@ -21,36 +21,18 @@ using System.Windows.Forms;
 using System.ComponentModel;
 
 using TubeBase;
-using TubeUI;
-using TubeUI.Image.Recorder;
-using TubeUI.Image;
-using TubeUI.Image.Tool;
-using TubeUI.Image.BaseType;
-using TubeUI.Image.Auxil;
-using TubeScreen;
 using TubeSystem;
 using TubeHardware;
 using TubeLog;
 using ImageUI;
-using TubeBase.Live;
 using TubeForms;
 using System.Reflection.Emit;
-using TubeBase.Image;
-using TubeBase.Data;
 using TubeSpeedAlgorithms;
-using TubeBase.SystemSettingTypes;
-using static TubeBase.nqSystemSettingTraversingCameraMonitor;
-using TubeBase.Calibration;
 using TubeContracts.Configuration;
 
 
-using AW = ixvaVoTube_AP.Properties.Resources;
-using TubeControls.Live;
 
-using TubeBase.Cameras;
-using TubeUI.Image.Strip;
 
-using TubeUV;
 
 
 namespace TubeScan

@@ -52,7 +52,6 @@ using TubeLog;
 
 using TubeSpeedAlgorithms;
 
-using Aux;
 
 using TubeContracts;
 
@@ -76,7 +75,6 @@ using TubeControls;
 
 using TubeWpfControls;
 
-using TubeControls.DebugWindow;
 
 using TubeTraverse;
 
@@ -99,7 +97,6 @@ using System.Windows.Input;
 
 
 
-using static TubeBase.GlobalClassForms;
 
 
 
