@@ -138,7 +138,7 @@ namespace TubeScan
             UInt32 FlashDuration;
             Int32 FlashDelay;
             UInt32 ExposureTime;
-            if (mEyeThreadClassObject.UVLightOn)
+            if (GD.Settings.UVLightOn)
             {
                 FlashDuration = GD.Settings.IlluminationSetting.UVLightFlashDuration_us;
                 FlashDelay = GD.Settings.IlluminationSetting.UVLightFlashDelay_us;

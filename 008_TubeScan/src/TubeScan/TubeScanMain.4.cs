@@ -254,6 +254,7 @@ namespace TubeScan
             if (traversingCameraControlWindow == null)
                 return;
 
+            traversingCameraControlWindow.FormClosed -= traversingCameraControlWindow_FormClosed;
             traversingCameraControlWindow.FormClosed += traversingCameraControlWindow_FormClosed;
             traversingCameraControlWindow.Show();
             traversingCameraControlWindow.BringToFront();

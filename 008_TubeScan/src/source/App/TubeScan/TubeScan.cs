@@ -178,11 +178,11 @@ namespace TubeScan
                 {
                     if (GD.Production.defectFileWrite != null)
                     {
-                        int[] laneAreas = GD.Production.UseShadowBufferInspectionZones ? GD.Memory.mLaneAreas : GD.Memory.mLaneAreasShadow;
+                        int[] laneAreas = GD.Production.UseShadowBufferInspectionZones ? GD.Memory.mLaneAreasShadow : GD.Memory.mLaneAreas;
 
                         GD.Production.defectFileWrite.DefectFileCreateInspectionEntry((ulong)GD.Statistic.ProcessedLines, (ulong)rollDefectHistory.RepeatCounterTotal,
                             GD.Production.RegistrationXY.RegX, GD.Production.RegistrationXY.RegY, GD.Production.CurrentFineRegistrationPrecisionReference, GD.Production.LastFineRegistrationPrecision,
-                        GD.Memory.mReference, (ulong)GD.Production.RepeatNumberOfReferenceImage, (ulong)GD.Production.LineNumberOfReferenceImage, bitMap, GD.Memory.mFeatureMapByte,
+                        GD.Memory.mReference, (ulong)GD.Production.RepeatNumberOfReferenceImage, (ulong)GD.Production.LineNumberOfReferenceImage, bitMap, GD.Production.UseShadowBufferMinMax ? GD.Memory.mFeatureMapByteShadow : GD.Memory.mFeatureMapByte,
                         aBlobFilter, mInspectionResults, laneAreas);
                     }
 
