@@ -55,6 +55,8 @@ namespace Tests
             {
                 form.Show();
                 manager.BindToForm(form);
+                manager.BrowseToData(1, 1);
+                Assert.Equal("21", Box(form, "textBoxProcessingAreaWidth").Text);
                 manager.BrowseToData(1, 0);
                 Assert.Equal("2", Box(form, "textBoxDesiredValue").Text);
                 Assert.Equal("20", Box(form, "textBoxProcessingAreaWidth").Text);

@@ -61,7 +61,7 @@ namespace DomainObjects.Inspection
             binder.Bind(dataSet);
 
             measurementContext = form.BindingContext[dataSet, TableMeasurement.TableName];
-            reticleContext = form.BindingContext[dataSet, $"{TableMeasurement.TableName.ToLower()}.{"DataToReticles"}"];
+            reticleContext = form.BindingContext[dataSet, $"{TableMeasurement.TableName}.{"DataToReticles"}"];
 
             TableMeasurement.ColumnChanged += TableMeasurement_ColumnChanged;
             TableReticle.ColumnChanged += TableReticle_ColumnChanged;

@@ -208,7 +208,7 @@ namespace TubeBase
         private static Type ElementType(Type aType)
         {
             if (aType.IsArray) return aType.GetElementType();
-            return aType.IsGenericType && typeof(IList).IsAssignableFrom(aType) ? aType.GetGenericArguments()[0] : null;
+            return aType.IsGenericType && (typeof(IList).IsAssignableFrom(aType) || aType.GetGenericTypeDefinition() == typeof(IList<>)) ? aType.GetGenericArguments()[0] : null;
         }
 
         private static string ToIni(object aValue)
@@ -232,7 +232,7 @@ namespace TubeBase
                 if (value == null) continue;
                 if (IsSimple(m.Item2)) aLines.Add(key + "=" + ToIni(value));
                 else if (elementType != null && IsSimple(elementType)) aLines.Add(key + "=" + string.Join(";", ((IList)value).Cast<object>().Select(ToIni)));
-                else if (elementType != null && !elementType.IsInterface)
+                else if (elementType != null)
                 {
                     var list = (IList)value;
                     aLines.Add(key + ".Count=" + list.Count);
@@ -256,7 +256,7 @@ namespace TubeBase
                 {
                     if (aValues.TryGetValue(key, out text)) m.Item4(aObject, FromIni(text, m.Item2));
                 }
-                else if (elementType != null && (IsSimple(elementType) ? aValues.TryGetValue(key, out text) : aValues.TryGetValue(key + ".Count", out text)) && !elementType.IsInterface)
+                else if (elementType != null && (IsSimple(elementType) ? aValues.TryGetValue(key, out text) : aValues.TryGetValue(key + ".Count", out text)))
                 {
                     var items = IsSimple(elementType)
                         ? text.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries).Select(t => FromIni(t, elementType)).ToList()
@@ -266,7 +266,7 @@ namespace TubeBase
                             var item = Activator.CreateInstance(aValues.TryGetValue(key + "[" + i + "].Type", out type) ? Type.GetType(type, true) : elementType);
                             return ReadIni(item, key + "[" + i + "].", aValues);
                         }).ToList();
-                    IList list = m.Item2.IsArray ? Array.CreateInstance(elementType, items.Count) : (IList)Activator.CreateInstance(m.Item2);
+                    IList list = m.Item2.IsArray ? Array.CreateInstance(elementType, items.Count) : (IList)Activator.CreateInstance(m.Item2.IsInterface ? typeof(List<>).MakeGenericType(elementType) : m.Item2);
                     for (int i = 0; i < items.Count; i++)
                     {
                         if (m.Item2.IsArray) list[i] = items[i];

@@ -62,9 +62,6 @@ namespace TubeBase
         public event Action<IntPtr> NewMasterCameraStripeOnEagleView;
 
         public void RaiseNewMasterCameraStripeOnEagleViewEvent(IntPtr stripe) { NewMasterCameraStripeOnEagleView?.Invoke(stripe); }
-        public void RaiseSetSkipStripeEvent(int[] numberOfStripes) { EvtSetSkipStripe?.Invoke(numberOfStripes); }
-        public void RaiseSetMissedTriggerAsEmergencyErrorEvent(int number) { EvtSetMissedTriggerAsEmergencyError?.Invoke(number); }
-        public void RaiseLiveViewLayoutChangedEvent(bool layoutChanged) { LiveViewLayoutChanged?.Invoke(layoutChanged); }
         #endregion
 
         public nqProduction()

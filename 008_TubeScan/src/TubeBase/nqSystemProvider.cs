@@ -23,15 +23,12 @@ namespace TubeBase
             if (aDisableInspectionButton) DeactivateInspectionAndDisableInspectionButtonEvent?.Invoke();
             else DeactivateInspectionEvent?.Invoke();
         }
-        public void RaiseUpdateSettingsWindowEvent() { UpdateSettingsWindowEvent?.Invoke(); }
         public void RaiseChangeRollMapAppearanceEvent() { ChangeRollMapAppearanceEvent?.Invoke(); }
-        public void RaiseLicenseInterfaceInstalledEvent() { LicenseInterfaceInstalledEvent?.Invoke(); }
         public void RaiseUpdateInfosEvent() { UpdateInfosEvent?.Invoke(); }
         public void RaiseLoadNewJobEvent() { LoadNewJobEvent?.Invoke(); }
         public void RaiseLoadNewJobFinishedEvent(bool aStripeCameraWasRunning) { LoadNewJobFinishedEvent?.Invoke(aStripeCameraWasRunning); }
         public void RaiseMeasurementZoneSettingsChangedEvent() { MeasurementZoneSettingsChangedEvent?.Invoke(); }
         public void RaiseRepeatLengthChangedEvent() { RepeatLengthChangedEvent?.Invoke(); }
-        public void RaiseToggleDebugButtons(bool aShow) { ToggleDebugButtons?.Invoke(aShow); }
 
         public nqTraversingCameraProvider TraversingCamera { get; } = new nqTraversingCameraProvider();
     }
@@ -60,16 +57,11 @@ namespace TubeBase
         public void RaiseForceTakeNewreRerenceImageEvent() { ForceTakeNewReferenceImage?.Invoke(); }
         public void RaiseImageStabilizationEnabledChangedEvent() { ImageStabilizationEnabledChanged?.Invoke(); }
         public void RaiseNumberOfReferenceImagesTakenSinceLastProgramResetChangedEvent() { NumberOfReferenceImagesTakenSinceLastProgramResetChanged?.Invoke(); }
-        public void RaiseCameraPositionCalibrationActivatedEvent() { CameraPositionCalibrationActivated?.Invoke(); }
         public void RaiseSyncLedsCalibrationCompleteEvent() { SyncLedsCalibrationCompleteEvent?.Invoke(); }
-        public void RaiseCalibrationReadyEvent(double aValue) { CalibrationReady?.Invoke(aValue); }
         public void RaiseStepperMotorStartedEvent(double aTargetPosition_mm) { StepperMotorStarted?.Invoke(aTargetPosition_mm); }
         public void RaiseStepperMotorStoppedEvent(double aPosition_mm) { StepperMotorStopped?.Invoke(aPosition_mm); }
         public void RaiseSendDistanceBetweenImagesEvent(ResetTriggerOffsetControl aControl) { SendDistanceBetweenImages?.Invoke(aControl); }
-        public void RaiseDebugSendDistanceBetweenImagesEvent(int aPulses, ResetTriggerOffsetControl aControl) { DebugSendDistanceBetweenImages?.Invoke(aPulses, aControl); }
-        public void RaiseSetTriggerOffsetInMmEvent(double aOffset_mm, double aDistance_mm, bool aFullResolution, float aEncoderResolution_mm, double aCorrectionFactor) { SetTriggerOffsetInMm?.Invoke(aOffset_mm, aDistance_mm, aFullResolution, aEncoderResolution_mm, aCorrectionFactor); }
         public void RaiseChangeTriggerOffsetInMmEvent(double aDelta_mm, double aDistance_mm, bool aFullResolution, float aEncoderResolution_mm) { ChangeTriggerOffsetInMm?.Invoke(aDelta_mm, aDistance_mm, aFullResolution, aEncoderResolution_mm); }
-        public void RaiseNewLedCodeEvent(long aAbsLine, int aLedCode, int aTopLine, int aState) { NewLedCode?.Invoke(aAbsLine, aLedCode, aTopLine, aState); }
         public void RaiseRegistrationAreaChangedEvent(Rectangle aArea) { RegistrationAreaChanged?.Invoke(aArea); }
         public void RaiseImageSequenceReadyEvent(bool aUseSequence, ExclusiveNativeBuffer aSequence, int aSequenceLength, int aLabelsOnCylinder, bool aComplete,
             ExclusiveNativeBuffer aRingBuffer, int aTopLineRepeat, int aTopLineLedCode, int aRows, int aColumns)

@@ -3,7 +3,9 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using DomainObjects.Inspection;
 using TubeBase;
+using TubeContracts.Inspection;
 using TubeForms;
 using TubeRecorder.DefectFile;
 using TubeScanProtection;
@@ -54,6 +56,9 @@ namespace Tests
             GD.SystemSettings.StrobeMode = nqStrobeMode.Standard;
             GD.Settings.ExclusionRegions = new List<nqShape> { new nqShape { Location = new Point(1, 2) },
                 new nqShapePolygon { Size = new Size(30, 40), PolygonPoints = { new Point(5, 6), new Point(7, 8) } } };
+            GD.Settings.mMeasurementSettings.MeasurementZones.Add(new MeasurementData { Id = 1, DesiredValue = 2.5, Reticles = new List<IReticleData> {
+                new ReticleData { ParentId = 1, Id = 0, Location = new Point(10, 5), ProcessingAreaWidth = 21, ProcessingAreaHeight = 31 },
+                new ReticleData { ParentId = 1, Id = 1, Location = new Point(110, 6), ProcessingAreaWidth = 22, ProcessingAreaHeight = 32 } } });
             GD.SaveSettings();
 
             GD.ReInitFromDirectory(Path.Combine(dir, "other"), true, false);
@@ -78,6 +83,10 @@ namespace Tests
             var polygon = Assert.IsType<nqShapePolygon>(GD.Settings.ExclusionRegions[1]);
             Assert.Equal(new Size(30, 40), polygon.Size);
             Assert.Equal(new[] { new Point(5, 6), new Point(7, 8) }, polygon.PolygonPoints);
+            var zone = GD.Settings.mMeasurementSettings.MeasurementZones.Single();
+            Assert.Equal(2.5, zone.DesiredValue);
+            Assert.Equal(new[] { "1 0 {X=10,Y=5} 21 31", "1 1 {X=110,Y=6} 22 32" },
+                zone.Reticles.Cast<ReticleData>().Select(r => string.Join(" ", r.ParentId, r.Id, r.Location, r.ProcessingAreaWidth, r.ProcessingAreaHeight)));
         }
 
         [Fact]

@@ -210,6 +210,11 @@ namespace Tests
             Assert.Equal(new[] { 1, 2, 3, 4 }, new[] { "", "1", "2", "3" }.Select(i => Convert.ToInt32(main.GetString("lbxImagesPerLane.Items" + i))));
             Assert.IsType<Size>(traversing.GetObject("panel_WindowLocationSelection.Size"));
             Assert.Equal(false, traversing.GetObject("panelServiceMode.Visible"));
+            // the licence-gated controls start hidden: only SystemProvider_LicenseInterfaceInstalledEvent shows them
+            foreach (string name in new[] { "label_TotalRepeats", "button_TotalRepeats", "button_SyncCorrection", "butLiveView", "butReference", "button_VisualSettings",
+                "button_InspectionSettings", "button_TraversingCamera", "button_Jobs", "button_Reports", "lblImagesPerLane", "butImagesPerLane", "lblSetNoOfLanes",
+                "butSetNoOfLanes", "lblDefectsInQueue", "button_Inspection", "label_DefectiveRepeats", "button_DefectiveRepeats", "panel_LaneButtons", "panel_LaneButtonsExtended" })
+                Assert.True(false.Equals(main.GetObject(name + ".Visible")), name);
         }
 
         [Fact]

@@ -285,6 +285,10 @@ namespace TubeScan
             GD.StartParams.InputSimulationStreamFileNamePattern = inputSimulationStreamFileNamePattern;
             GD.StartParams.InputSimulationDelayMS = 20;
 
+            // Threads nur mit Lizenz, wie in InitializeAfterGDLoad
+            TubeScanProtection.LicenseInstallationCode code = TubeScanProtection.tsLicense.InstallInterface();
+            if (code != TubeScanProtection.LicenseInstallationCode.HardwareProtectionInterfaceInstalled && code != TubeScanProtection.LicenseInstallationCode.EmergencyOperationInstalled) return false;
+
             // als naechstes:
             // algorithmus-threads starten
             this.CreateAndStartDataProcessingThread();
