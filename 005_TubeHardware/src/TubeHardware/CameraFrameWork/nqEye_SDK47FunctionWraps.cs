@@ -1033,7 +1033,7 @@ namespace TubeHardware
 			this.get_Flash(out currentFlashDelay, out currentFlashDuration);
 			uEye.IO_FLASH_PARAMS structure = default(uEye.IO_FLASH_PARAMS);
 			structure.u32Duration = FlashDuration;
-			structure.s32Delay = currentFlashDelay;
+			structure.s32Delay = FlashDelay;
 			IntPtr intPtr = Marshal.AllocHGlobal(Marshal.SizeOf(structure));
 			Marshal.StructureToPtr(structure, intPtr, true);
 			int result = this.IO(18u, intPtr, (uint)Marshal.SizeOf(structure));
@@ -1049,7 +1049,7 @@ namespace TubeHardware
 			IntPtr intPtr = Marshal.AllocHGlobal(Marshal.SizeOf(flashParams));
 			Marshal.StructureToPtr(flashParams, intPtr, false);
 			int result = this.IO(17u, intPtr, (uint)Marshal.SizeOf(flashParams));
-			Marshal.PtrToStructure(intPtr, flashParams);
+			flashParams = (uEye.IO_FLASH_PARAMS)Marshal.PtrToStructure(intPtr, typeof(uEye.IO_FLASH_PARAMS));
 			FlashDuration = flashParams.u32Duration;
 			FlashDelay = flashParams.s32Delay;
 			Marshal.FreeHGlobal(intPtr);
@@ -1115,7 +1115,7 @@ namespace TubeHardware
 			int unlockedCount = 0;
 			for (int i = 0; i < this.ImageBuffers.Length; i++)
 			{
-				if (this.UnlockSeqBuf(-1, this.ImageBuffers[i].pMemory) != -1)
+				if (this.UnlockSeqBuf(-1, new IntPtr(Marshal.ReadInt64(this.ImageBuffers[i].pMemory))) != -1)
 				{
 					unlockedCount++;
 				}
