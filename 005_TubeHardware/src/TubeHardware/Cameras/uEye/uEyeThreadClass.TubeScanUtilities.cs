@@ -211,6 +211,7 @@ namespace TubeHardware
 
         public void SetSkipStripes(Int32[] aNumberOStripesToSkip)
         {
+            TotalSkipStripes = 0;
             for (Int32 i = 0; i < this.m_uEyes.Length; ++i)
             {
                 SkipStripes[i] = aNumberOStripesToSkip[i];
