@@ -120,6 +120,9 @@ namespace Tests
                 Assert.True(index.GotoAndRead(4));
                 Assert.Equal(new object[] { nqDefectFileEntryType.dfeDefect, 3U, 4UL }, new object[] { index.CurrentEntry.Type, index.CurrentEntry.CurrentReferenceNumber, index.CurrentEntry.CurrentEntryNumber });
             }
+            // an index header larger than the header buffer is refused, not read past the buffer
+            File.WriteAllBytes(Path.Combine(dir, "large.tdi"), BitConverter.GetBytes(1000).Concat(new byte[996]).ToArray());
+            Assert.Throws<Exception>(() => new nqDefectIndexFile(dir, "large"));
             Directory.Delete(dir, true);
         }
     }

@@ -203,13 +203,13 @@ namespace TubeRecorder.DefectFile.Index
 		// Called after initial read/write and end of video write
 		protected internal void WriteReferenceEntry(ulong aCurrentProcessedLine, ulong aCurrentRepeatNumber, ulong aDefectFilmIndex)
 		{
+			this.indexFileEntries.IncrementAvailableTotalEntries();
 			this.CurrentEntry.SetData(nqDefectFileEntryType.dfeReference, aCurrentProcessedLine, aCurrentRepeatNumber, aDefectFilmIndex,
 				EntryData.noDefectiveLanes, (uint)indexFileEntries.CurrentEntryIndex);
 			this.indexFileHeader.indexFileTotalSize += this.CurrentEntry.Write(hFile);
 			this.currentIndexOfReferenceEntry = (uint)this.indexFileEntries.CurrentEntryIndex;
 
 			this.indexFileEntries.MoveNext();
-			this.indexFileEntries.IncrementAvailableTotalEntries();
 			this.indexFileEntries.IncrementAvailableReferenceEntries();
 			this.indexFileHeader.indexFileTotalNumberOfEntries += 1;
 			this.indexFileHeader.indexFileNumberOfReferenceEntries += 1;
@@ -217,12 +217,12 @@ namespace TubeRecorder.DefectFile.Index
 
 		protected internal void WriteDefectEntry(ulong aCurrentProcessedLine, ulong aCurrentRepeatNumber, ulong aDefectFilmIndex, uint aDefectiveLanes)
 		{
+			this.indexFileEntries.IncrementAvailableTotalEntries();
 			this.CurrentEntry.SetData(nqDefectFileEntryType.dfeDefect, aCurrentProcessedLine, aCurrentRepeatNumber, aDefectFilmIndex, 
 				aDefectiveLanes, this.currentIndexOfReferenceEntry);
 			this.indexFileHeader.indexFileTotalSize += this.CurrentEntry.Write(hFile);
 
 			this.indexFileEntries.MoveNext();
-			this.indexFileEntries.IncrementAvailableTotalEntries();
 			this.indexFileEntries.IncrementAvailableDefectEntries();
 			this.indexFileHeader.indexFileTotalNumberOfEntries += 1;
 			this.indexFileHeader.indexFileNumberOfDefectEntries += 1;
@@ -365,7 +365,12 @@ namespace TubeRecorder.DefectFile.Index
 				
 				{
 					success = Kernel32.ReadFile( hFile, _dataPtr, 4, out bytesRead, IntPtr.Zero); // 4 = sizeExtat
-					success = Kernel32.ReadFile( hFile, (IntPtr)_dataPtr+4, *((uint*)(_dataPtr)) - 4, out bytesRead, IntPtr.Zero);
+					uint headerSizeRead = *((uint*)(_dataPtr));
+					if( !success || bytesRead != 4 || headerSizeRead < 4 || headerSizeRead > this.indexHeader.Length )
+					{
+						throw new Exception("Read index file header failed: not all data are successfully read!"); 
+					}
+					success = Kernel32.ReadFile( hFile, (IntPtr)_dataPtr+4, headerSizeRead - 4, out bytesRead, IntPtr.Zero);
 
 					// Copy data from allocated memory into field
 					uint* pData = (uint*)_dataPtr;
