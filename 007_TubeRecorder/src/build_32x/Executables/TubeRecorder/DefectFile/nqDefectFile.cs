@@ -64,6 +64,11 @@ namespace TubeRecorder.DefectFile
                     {
                         indexFile.Dispose();
                     }
+
+                    if (defectFileEntry != null)
+                    {
+                        defectFileEntry.Dispose();
+                    }
                 }
 
                 disposed = true;
@@ -1408,7 +1413,7 @@ namespace TubeRecorder.DefectFile
 
                 public void SelectRealNumber(uint aIndexedPosition)
                 {
-                    realLaneNumber = entryData.indexOfDefectiveLane[aIndexedPosition];
+                    realLaneNumber = (int)aIndexedPosition;
                 }
             }
             #endregion
