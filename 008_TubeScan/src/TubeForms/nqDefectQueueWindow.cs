@@ -35,7 +35,7 @@ namespace TubeForms
             }
             if (IsHandleCreated && Visible)
             {
-                BeginInvoke(new Action(RefreshQueue));
+                BeginInvoke(new Action(() => { accumulatedLines = aCurrentCameraPosition; RefreshQueue(); }));
             }
         }
 

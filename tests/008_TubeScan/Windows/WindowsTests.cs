@@ -83,6 +83,18 @@ namespace Tests
         }
 
         [Fact]
+        public void DefectQueueCountsTheLinesFromTheNewestCameraPosition()
+        {
+            using (var queue = new nqDefectQueueWindow())
+            {
+                queue.ShowQueue(1000);
+                queue.ReachedSignal(1500, 1200, 0, 1, 2, 0.5);
+                Application.DoEvents();
+                Assert.StartsWith("Defect 300 lines ago", queue.lbxQueue.GetItemText(queue.lbxQueue.Items[0]));
+            }
+        }
+
+        [Fact]
         public void SettingsWindowRaisesItsEventsAndShowsTheHardwareInfos()
         {
             using (var window = new nqSettingsWindow(new HardwareInfo()))
