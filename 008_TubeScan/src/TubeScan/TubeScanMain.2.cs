@@ -155,6 +155,7 @@ namespace TubeScan
       catch (Exception e)
       {
         nqLog.LogException(e);
+        Interlocked.Decrement(ref threadMinMaxCheck);
 
         string threadName = Thread.CurrentThread.Name;
         aUI.Post((state) => nqExceptionHandler.HandleExceptionWithID(threadName, e, threadID), null);
@@ -202,6 +203,7 @@ namespace TubeScan
       catch (Exception e)
       {
         nqLog.LogException(e);
+        Interlocked.Decrement(ref threadMinMaxCheck);
 
         string threadName = Thread.CurrentThread.Name;
         aUI.Post((state) => nqExceptionHandler.HandleExceptionWithID(threadName, e, threadID), null);
