@@ -500,6 +500,7 @@ namespace TubeScan
 				Self.Close();
 				this.selectOperatorWindow = null;
 				Owner.Close();
+				this.createReportWindow = null;
 
 				var pdfReport = nqPdfReportCreator.CreatePdfReport(GD.Production.GetHistory((PdfRollDefectVersion)Owner.HistoryVersion), lJobName, lRollNumber.ToString());
 				nqPdfViewerControlWindow pdfViewer = new nqPdfViewerControlWindow(pdfReport);
