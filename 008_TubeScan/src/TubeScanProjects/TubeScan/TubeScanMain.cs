@@ -684,9 +684,9 @@ namespace TubeScan
 		{
 			StopCameraThread(false);
 
-			uEyeThreadClass uEyeScanThreadClassObject1 = CreateCameraThreadClassObject();
+			mEyeThreadClassObject = CreateCameraThreadClassObject();
 
-			StartCameraThreadClassObject(uEyeScanThreadClassObject1);
+			StartCameraThreadClassObject(mEyeThreadClassObject);
 		}
 
 		/// <summary>
