@@ -203,7 +203,7 @@ namespace TubeScan
                                 }
                             }
 
-                            if (defectInLane)
+                            if (defectInLane && GD.Production.defectFileWrite != null)
                             {
                                 nqDefectsProvider.Instance.rmwAddCurrentDefect(tileIndex, (int)GD.Production.defectFileWrite.TotalNumberOfEntries - 1);
                             }
