@@ -27,7 +27,7 @@ namespace nqEdgeDetect
         /// </summary>
         public void SetParams(int aXSize, int aYSize, int aLookupSize, int aMarginLeft, int aMarginRight, int aMarginTop, int aMarginBottom, double aWeightFrom, double aWeightTo)
         {
-            if (ChannelBuffers == null || ChannelBuffers.Length != aXSize * aYSize)
+            if (ChannelBuffers == null || ChannelBuffers.Length != aXSize * aYSize || Xsums.Length != aXSize || Ysums.Length != aYSize)
             {
                 ChannelBuffers = new double[aXSize * aYSize];
                 MorphBuffers = new double[(aXSize / 2) * (aYSize / 2)];
