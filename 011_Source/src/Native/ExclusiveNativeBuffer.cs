@@ -172,7 +172,7 @@ namespace Native
         {
             aSource.Lock();
             aDestination.Lock();
-            int margin = (aSource.mIsCircular || aDestination.mIsCircular) ? 0 : cMarginRows;
+            int margin = (aSource.mIsCircular || aDestination.mIsCircular || !aSource.mOwnsMemory || !aDestination.mOwnsMemory) ? 0 : cMarginRows;
             int rows = Math.Min(aSource.Height, aDestination.Height) + margin;
             ulong bytes = (ulong)Math.Min(aSource.Stride, aDestination.Stride);
             for (int line = -margin; line < rows; line++)
@@ -193,7 +193,10 @@ namespace Native
         /// <summary>Copies aLines lines of aSource from aSourceTop to aDestinationTop; aSourceLeft is the byte shift of the source columns</summary>
         public unsafe void CopyLines(ExclusiveNativeBuffer aSource, int aSourceLeft, int aSourceTop, int aDestinationTop, int aLines)
         {
-            aSource.Lock();
+            if (aSource != this)
+            {
+                aSource.Lock();
+            }
             Lock();
             int srcLeft = Math.Max(aSourceLeft, 0);
             int dstLeft = Math.Max(-aSourceLeft, 0);
@@ -206,7 +209,10 @@ namespace Native
                 }
             }
             Unlock();
-            aSource.Unlock();
+            if (aSource != this)
+            {
+                aSource.Unlock();
+            }
         }
 
         unsafe void ZeroLines(long aFromLine, long aToLinePlus1)
