@@ -191,11 +191,11 @@ using System.Media;
             uint* lSrcREnd = (uint*)lSrcR.ToPointer();
             uint* lSrcGEnd = (uint*)lSrcG.ToPointer();
             uint* lSrcBEnd = (uint*)lSrcB.ToPointer();
-            for (int row = 0; row < aSrcRedBuffer.RowsInUse; ++row)
+            for (int row = 0; row < aSrcRedBuffer.RowsInUse && row < aDestHeight; ++row)
             {
                 int lSrcCntr = (lStrideSrc) * row + aSrcLeftBound;
                 int lDestCntr = lStrideDst * row;
-                for (int col = 0; col < aSrcRedBuffer.ColumnsInUse; col += 4)
+                for (int col = 0; col < aSrcRedBuffer.ColumnsInUse && col + 4 <= aDestWidth; col += 4)
                 {
                     uint lR = lSrcREnd[lSrcCntr];
                     uint lR3 = lR & 0xFF000000;
