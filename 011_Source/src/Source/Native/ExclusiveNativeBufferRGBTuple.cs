@@ -105,23 +105,23 @@ using System.Drawing.Imaging;
         {
             if (!aUseSignedBytes)
             {
-                return CreateBitmapFromChannelsUnsignedByte(this.ColumnsInUse,
-                                                              this.RowsInUse,
-                                                              0,
+                return CreateBitmapFromChannelsUnsignedByte(aDestWidth,
+                                                              aDestHeight,
+                                                              aSrcLeftBound,
                                                               this.R,
                                                               this.G,
                                                               this.B,
-                                                              1);
+                                                              aScaleFactor);
             }
             else
             {
-                return CreateBitmapFromChannelsSignedByte(this.ColumnsInUse,
-                                                            this.RowsInUse,
-                                                            0,
+                return CreateBitmapFromChannelsSignedByte(aDestWidth,
+                                                            aDestHeight,
+                                                            aSrcLeftBound,
                                                             this.R,
                                                             this.G,
                                                             this.B,
-                                                            1);
+                                                            aScaleFactor);
             }
         }
 
@@ -178,11 +178,11 @@ using System.Drawing.Imaging;
             uint* lSrcREnd = (uint*)lSrcR.ToPointer();
             uint* lSrcGEnd = (uint*)lSrcG.ToPointer();
             uint* lSrcBEnd = (uint*)lSrcB.ToPointer();
-            for (int row = 0; row < aSrcRedBuffer.RowsInUse; ++row)
+            for (int row = 0; row < Math.Min(aDestHeight, aSrcRedBuffer.RowsInUse); ++row)
             {
                 int lSrcCntr = lStrideSrc * row + aSrcLeftBound;
                 int lDestCntr = lStrideDst * row;
-                for (int col = 0; col < aSrcRedBuffer.ColumnsInUse; col += 4)
+                for (int col = 0; col + 4 <= Math.Min(aDestWidth, aSrcRedBuffer.ColumnsInUse); col += 4)
                 {
                     uint lR = lSrcREnd[lSrcCntr];
                     uint lR3 = lR & 0xFF000000;
@@ -231,12 +231,12 @@ using System.Drawing.Imaging;
             int lStrideSrc = aSrcBuffer.Stride / 4;
             uint* lScan0 = (uint*)Scan0.ToPointer();
             uint* lSrcEnd = (uint*)lSrc.ToPointer();
-            for (int row = 0; row < aSrcBuffer.RowsInUse; ++row)
+            for (int row = 0; row < Math.Min(aDestHeight, aSrcBuffer.RowsInUse); ++row)
             {
                 // WARNING: Assumes that the source buffer has 32bit aligned rows
                 int lSrcCntr = lStrideSrc * row + aSrcLeftBound;
                 int lDestCntr = lStrideDst * row;
-                for (int col = 0; col < aSrcBuffer.ColumnsInUse; ++col)
+                for (int col = 0; col < Math.Min(aDestWidth, aSrcBuffer.ColumnsInUse); ++col)
                 {
                     uint lValue = lSrcEnd[lSrcCntr];
                     lScan0[lDestCntr++] = (lValue << 16) + (lValue << 8) + lValue;
@@ -279,11 +279,11 @@ using System.Drawing.Imaging;
             uint* lSrcGEnd = (uint*)lSrcG.ToPointer();
             uint* lSrcBEnd = (uint*)lSrcB.ToPointer();
 
-            for (int row = 0; row < aSrcRedBuffer.RowsInUse; row++)
+            for (int row = 0; row < Math.Min(aDestHeight, aSrcRedBuffer.RowsInUse); row++)
             {
                 int lSrcCntr = lStrideSrc * row + aSrcLeftBound;
                 int lDestCntr = lStrideDst * row;
-                for (int col = 0; col < aSrcRedBuffer.ColumnsInUse; col += 4)
+                for (int col = 0; col + 4 <= Math.Min(aDestWidth, aSrcRedBuffer.ColumnsInUse); col += 4)
                 {
                     #region Grabbing
                     uint lR = lSrcREnd[lSrcCntr];
