@@ -132,6 +132,7 @@ namespace TubeWpfControls.RollMap
                 m.PropertyChanged -= item_PropertyChanged;
             }
             Markers.Clear();
+            _firePropertyChanged();
         }
         bool ICollection<nqRollMapMarker>.Contains(nqRollMapMarker item) { return Markers.Contains(item); }
         void ICollection<nqRollMapMarker>.CopyTo(nqRollMapMarker[] array, int arrayIndex) { Markers.CopyTo(array, arrayIndex); }
@@ -140,7 +141,7 @@ namespace TubeWpfControls.RollMap
         bool ICollection<nqRollMapMarker>.Remove(nqRollMapMarker item)
         {
             item.PropertyChanged -= item_PropertyChanged;
-            _firePropertyChanged(); return Markers.Remove(item);
+            bool removed = Markers.Remove(item); _firePropertyChanged(); return removed;
         }
 
         #endregion
