@@ -974,7 +974,7 @@ namespace TubeWpfControls.RollMap
             this.LaneBrush = Brushes.LightBlue;
             this.TrackBrush = Brushes.LightGreen;
 
-            ((IWpfRollMapControlConfiguraion)this).Fill = SystemColors.WindowBrush;
+            ((IWpfRollMapControlConfiguraion)this).Fill = this.Background ?? SystemColors.WindowBrush;
 
             if (DesignerProperties.GetIsInDesignMode(this))
             {
