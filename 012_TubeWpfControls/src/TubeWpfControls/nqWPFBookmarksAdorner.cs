@@ -44,6 +44,8 @@ namespace TubeWpfControls
 
 		private bool disposed = false;
 
+		private bool unregisteredOnUnload = false;
+
 		private bool reverseDirection = false;
 
 		private ScaleTransform xMirror = new ScaleTransform(-1, 1, 0, 0);
@@ -76,6 +78,7 @@ namespace TubeWpfControls
 			{
 				Initialized += new EventHandler(nqWPFBookmarksAdorner_Initialized);
 				Unloaded += new RoutedEventHandler(nqWPFBookmarksAdorner_Unloaded);
+				Loaded += new RoutedEventHandler(nqWPFBookmarksAdorner_Loaded);
 			}
 		}
 
@@ -84,6 +87,16 @@ namespace TubeWpfControls
 			if (notifyByManager)
 			{
 				nqDefectBookmarksProvider.Instance.UnregisterPresenter(this);
+				unregisteredOnUnload = true;
+			}
+		}
+
+		void nqWPFBookmarksAdorner_Loaded(object sender, RoutedEventArgs e)
+		{
+			if (notifyByManager && unregisteredOnUnload && !disposed)
+			{
+				nqDefectBookmarksProvider.Instance.RegisterPresenter(this);
+				unregisteredOnUnload = false;
 			}
 		}
 
