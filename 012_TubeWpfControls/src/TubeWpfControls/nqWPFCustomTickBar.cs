@@ -710,9 +710,9 @@ namespace TubeWpfControls.RollMap
 						InternalOnRender(bg_defectPen, bg_lanePen, bg_trackPen, dc);
 
 					}
-					catch (RuntimeWrappedException) { }
-					catch (Exception)
-					{ }
+					catch (RuntimeWrappedException w) { nqLog.LogException(w); }
+					catch (Exception ex)
+					{ nqLog.LogException(ex); }
 					dc.Close();
 					rtb.Render(drawingVisual);
 
@@ -945,6 +945,8 @@ namespace TubeWpfControls.RollMap
 							for (int i = 0; i < digits; i++)
 							{
 								int digit = geometriesIndexes[i];
+								if (digit >= typefacedDrawings.Length)
+									continue;
 								GlyphRunDrawing drawing = typefacedDrawings[digit];
 								transform = new TranslateTransform(digitX, topOffset);
 								dc.PushTransform(transform);
@@ -959,6 +961,8 @@ namespace TubeWpfControls.RollMap
 							for (int i = 0; i < digits; i++)
 							{
 								int digit = geometriesIndexes[i];
+								if (digit >= typefacedDrawings.Length)
+									continue;
 								GlyphRunDrawing drawing = typefacedDrawings[digit];
 								transform = new TranslateTransform(digitX, bottomOffset);
 								dc.PushTransform(transform);
