@@ -53,7 +53,7 @@ namespace TubeWpfControls {
 			this.Loaded -= nqWPFBookmarkedRectangle_Loaded;
 			var myLayer = AdornerLayer.GetAdornerLayer(this);
 			rectAdorner = new nqWPFBookmarksFullAdorner(this, true);
-			SetAdornerVisibility( bookmarksVisibility);
+			SetAdornerVisibility(this.IsVisible);
 			myLayer.Add(rectAdorner);
 			rectAdorner.IsHitTestVisible = false;
 			this.SizeChanged += new SizeChangedEventHandler(nqWPFBookmarkedRectangle_SizeChanged);
@@ -61,7 +61,8 @@ namespace TubeWpfControls {
 		}
 
 		void nqWPFBookmarkedRectangle_Unloaded(object sender, RoutedEventArgs e) {
-			this.Unloaded -= nqWPFBookmarkedRectangle_Unloaded;
+			this.Loaded += nqWPFBookmarkedRectangle_Loaded;
+			this.SizeChanged -= nqWPFBookmarkedRectangle_SizeChanged;
 			if (rectAdorner != null) {
 				rectAdorner.Dispose();
 				rectAdorner = null;
