@@ -67,7 +67,7 @@ namespace TubeWpfControls
             this.Loaded -= new RoutedEventHandler(nqWPFScrollBar_Loaded);
             AdornerLayer l = AdornerLayer.GetAdornerLayer(this.Track);
             sbAdorner = new nqWPFBookmarksAdorner(this.Track, true);
-            SetAdornerVisibility(bookmarksVisibility);
+            SetAdornerVisibility(this.IsVisible);
             l.Add(sbAdorner);
             sbAdorner.IsHitTestVisible = false;
 
