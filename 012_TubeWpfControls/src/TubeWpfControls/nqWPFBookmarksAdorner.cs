@@ -123,7 +123,6 @@ namespace TubeWpfControls
 
 		protected override void OnRender(DrawingContext dc)
 		{
-			// FIX #7776
 			if (Visibility != System.Windows.Visibility.Visible)
 				return;
 
@@ -366,7 +365,6 @@ namespace TubeWpfControls
 
 		protected override void OnRender(DrawingContext dc)
 		{
-			// FIX #7776
 			if (Visibility != System.Windows.Visibility.Visible)
 				return;
 
