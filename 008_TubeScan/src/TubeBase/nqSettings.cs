@@ -28,6 +28,7 @@ namespace TubeBase
         {
             public bool CoupledFiltering { get; set; }
             public int MinWidth { get; set; } = 3;
+            public int MinHeight { get; set; } = 3;
             public int MinDensityInPercent { get; set; } = 20;
             public int SplashLength { get; set; } = 3;
             public int SplashLengthX { get; set; } = 3;

@@ -120,7 +120,7 @@ namespace TubeScan
                                     if (_blobFilter != null)
                                     {
                                         int width = GD.Settings.HRDefectInspectionSetting.MinWidth;
-                                        int height = GD.Settings.HRDefectInspectionSetting.MinWidth;
+                                        int height = GD.Settings.HRDefectInspectionSetting.MinHeight;
 
                                         _blobFilter.MinBlobWidth = width;
                                         _blobFilter.MinBlobHeight = height;
